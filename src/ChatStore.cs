@@ -131,10 +131,10 @@ public sealed class ChatStore
     public Task<string?> RotateInvite() => Value(HttpMethod.Post, "api/invite/rotate");
 
     /// <summary>Keeps an invite link to follow once an account with a profile is signed in.</summary>
-    public void FollowInvite(string link)
+    public Task FollowInvite(string link)
     {
         _pendingInvite = link;
-        _ = Sync();
+        return Sync();
     }
 
     public void ClearInviteFollow() => InviteFollow = null;
@@ -304,7 +304,7 @@ public sealed class ChatStore
         return reply.Read<Result>().Value;
     }
 
-    Task<Reply> Post(string path, object? body = null) => Send(HttpMethod.Post, path, body ?? new { });
+    Task<Reply> Post(string path, object? body = null) => Send(HttpMethod.Post, path, body);
 
     async Task<Reply> Send(HttpMethod method, string path, object? body = null)
     {
@@ -312,7 +312,7 @@ public sealed class ChatStore
         {
             using var request = new HttpRequestMessage(method, path);
             if (Session is not null) request.Headers.Authorization = new("Bearer", Session.Token);
-            if (body is not null) request.Content = JsonContent.Create(body, options: Json);
+            if (method == HttpMethod.Post) request.Content = JsonContent.Create(body ?? new { }, options: Json);
             using var response = await _http.SendAsync(request);
             var text = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode) return new(response.StatusCode, text, null);
