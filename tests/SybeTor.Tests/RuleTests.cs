@@ -43,6 +43,13 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void PhotoPreviewIsItsCaptionOrTheWordForAPhoto()
+    {
+        Assert.Equal("바다", ChatStore.PreviewText(new ChatMessage { Kind = MessageKind.Image, Body = "바다" }));
+        Assert.Equal("사진", ChatStore.PreviewText(new ChatMessage { Kind = MessageKind.Image, Body = " " }));
+    }
+
+    [Fact]
     public void ListTimeShowsTodayYesterdayThisYearAndOlder()
     {
         var now = new DateTimeOffset(new DateTime(2026, 12, 13, 15, 0, 0, DateTimeKind.Local));
