@@ -124,7 +124,7 @@ internal static class Dialogs
             result.Children.Add(message);
             // A friend request is offered only to human accounts with no existing friend state
             // that are not blocked.
-            if (account.Kind == AccountKind.Human && store.FriendStateOf(account.Id) is null && !store.IsBlocked(account.Id))
+            if (account.Kind == AccountKind.User && store.FriendStateOf(account.Id) is null && !store.IsBlocked(account.Id))
             {
                 var add = Ui.Quiet("친구 요청");
                 add.Click += (_, _) => store.RequestFriend(account.Id);

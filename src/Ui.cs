@@ -23,8 +23,12 @@ internal static class Ui
     public static readonly SolidColorBrush Canvas = new(Color.FromArgb(255, 244, 243, 246));
     public static readonly SolidColorBrush Ink = new(Color.FromArgb(255, 28, 28, 30));
 
-    public static TextBlock Text(string value, double size = 14, bool wrap = true) =>
-        new() { Text = value, FontSize = size, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap };
+    public static TextBlock Text(string value, double size = 14, bool wrap = true, bool secondary = false)
+    {
+        var block = new TextBlock { Text = value, FontSize = size, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap };
+        if (secondary) block.Foreground = Muted;
+        return block;
+    }
 
     // Message text with URLs turned into openable links.
     public static RichTextBlock Linked(string body, Brush foreground)
@@ -86,7 +90,7 @@ internal static class Ui
     /// A null value shows as empty text, and the block collapses so it takes no layout space until
     /// an error is set.
     /// </summary>
-    public static TextBlock Error(string value) =>
+    public static TextBlock Error(string? value = null) =>
         new() { Text = value ?? "", Foreground = Danger, TextWrapping = TextWrapping.Wrap, Visibility = string.IsNullOrEmpty(value) ? Visibility.Collapsed : Visibility.Visible };
 
     public static TextBox Box(string header, string placeholder = "") =>
