@@ -7,8 +7,6 @@ public readonly record struct LinkSpan(int Start, int End, string Url);
 // The rules that the screens and the store share.
 public static class ChatRules
 {
-    public const int MaxGroupMembers = 20;
-
     public static bool IsValidEmail(string? email)
     {
         var value = email?.Trim() ?? "";

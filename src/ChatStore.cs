@@ -19,6 +19,7 @@ public sealed class ChatStore
     Snapshot _snapshot = new();
     Task _queue = Task.CompletedTask;
     long? _lastSeq;
+    string? _body;
     string? _pendingInvite;
 
     public ChatStore(string? server = null, string? settingsFile = null)
@@ -225,6 +226,9 @@ public sealed class ChatStore
         if (Session is not { } session) return;
         var reply = await Send(HttpMethod.Get, "api/sync");
         if (reply.Body is null || Session != session) return;
+        // A poll that brings the same snapshot changes nothing, so the screens keep their input.
+        if (reply.Body == _body && _pendingInvite is null) return;
+        _body = reply.Body;
         var snapshot = reply.Read<Snapshot>();
         var arrived = _lastSeq is { } last
             ? snapshot.Messages.Where(item => item.Seq > last && item.SenderId != session.MeId).ToList()
@@ -237,6 +241,7 @@ public sealed class ChatStore
             var followed = await Post("api/invite/follow", new { value = link });
             if (followed.Error is not null) Notice = followed.Error;
             else InviteFollow = followed.Read<Result>().Value;
+            _body = null;
             await Sync();
         }
         else Changed?.Invoke();
@@ -287,6 +292,7 @@ public sealed class ChatStore
         Session = _settings.Session = null;
         _snapshot = new();
         _lastSeq = null;
+        _body = null;
         InviteFollow = null;
         Save();
         Changed?.Invoke();

@@ -62,7 +62,7 @@ public sealed class ConversationTests(ServerFixture server)
 
         foreach (var id in ids[2..]) owner.Invite(room, id);
         await owner.Pending;
-        Assert.Equal(ChatRules.MaxGroupMembers, owner.ActiveMembers(owner.Conversation(room)!).Count);
+        Assert.Equal(20, owner.ActiveMembers(owner.Conversation(room)!).Count);
         owner.Invite(room, ids[1]);
         await owner.Pending;
         Assert.Equal("그룹은 20명까지입니다.", owner.Notice);
