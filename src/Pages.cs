@@ -422,7 +422,10 @@ internal static class Pages
         return Ui.Scroll(panel);
         async System.Threading.Tasks.Task Load()
         {
-            url = await store.InviteUrl();
+            var loaded = await store.InviteUrl();
+            // A link rotated while this load was under way is newer: keep it.
+            if (url is not null) return;
+            url = loaded;
             link.Text = url ?? "링크를 만들지 못했습니다.";
             copy.IsEnabled = url is not null;
         }

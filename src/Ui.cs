@@ -54,10 +54,10 @@ internal static class Ui
             }
             else
             {
-                var hyperlink = new Hyperlink { NavigateUri = uri, Foreground = foreground, UnderlineStyle = UnderlineStyle.Single };
+                var hyperlink = new Hyperlink { Foreground = foreground, UnderlineStyle = UnderlineStyle.Single };
                 hyperlink.Inlines.Add(new Run { Text = link.Url });
-                // The click handler launches the URI itself through the Windows launcher, in
-                // addition to NavigateUri being set on the hyperlink.
+                // The click handler launches the URI itself through the Windows launcher; NavigateUri
+                // is left unset, or the link would open a second time.
                 hyperlink.Click += async (_, _) => await Windows.System.Launcher.LaunchUriAsync(uri);
                 paragraph.Inlines.Add(hyperlink);
             }
