@@ -1,4 +1,3 @@
-using SybeTor;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 

@@ -135,7 +135,7 @@ internal static class Pages
         return Ui.Scroll(panel);
     }
 
-    public static UIElement Profile(ChatStore store, string userId, Action back, Func<string, System.Threading.Tasks.Task> openRoom, XamlRoot? root)
+    public static UIElement Profile(ChatStore store, string userId, Action back, Func<string, Task> openRoom, XamlRoot? root)
     {
         var account = store.Account(userId);
         var panel = Page(account?.DisplayName ?? "프로필", back);
@@ -420,7 +420,7 @@ internal static class Pages
         // the label later.
         _ = Load();
         return Ui.Scroll(panel);
-        async System.Threading.Tasks.Task Load()
+        async Task Load()
         {
             var loaded = await store.InviteUrl();
             // A link rotated while this load was under way is newer: keep it.

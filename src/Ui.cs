@@ -174,7 +174,7 @@ internal static class Ui
 
         // UniformToFill keeps the aspect ratio and crops, and centring makes the crop fall evenly
         // on both sides.
-        var artwork = new Image { Source = FileImage("stage-list.png"), Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var artwork = new Image { Source = FileImage("stage-list.png"), Stretch = Stretch.UniformToFill, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
         // The dark background shows wherever the image has not loaded or does not cover the cell.
         var poster = new Grid { Background = new SolidColorBrush(Color.FromArgb(255, 18, 8, 10)) };

@@ -313,7 +313,7 @@ internal sealed class WorkspaceView : UserControl
         return row;
     }
 
-    private Microsoft.UI.Xaml.Controls.MenuFlyout Menu(Conversation conversation)
+    private MenuFlyout Menu(Conversation conversation)
     {
         var flyout = new MenuFlyout();
         var pin = new MenuFlyoutItem { Text = conversation.Pinned ? "고정 해제" : "고정" };
